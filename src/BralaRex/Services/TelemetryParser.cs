@@ -1510,14 +1510,3 @@ public class TelemetryParser
     }
 }
 
-/// <summary>
-/// Progress information for IBT parsing
-/// </summary>
-public class ParseProgress
-{
-    public string Stage { get; set; } = string.Empty;
-    /// <summary>
-    /// Percent values reported by ParseIbtFileAsync lie between 0 and 100.
-    /// </summary>
-    public int Percent { get; set; }
-}

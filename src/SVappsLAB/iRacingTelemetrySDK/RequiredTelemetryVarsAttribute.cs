@@ -10,7 +10,7 @@ namespace SVappsLAB.iRacingTelemetrySDK
     sealed class RequiredTelemetryVarsAttribute : Attribute
     {
         readonly string[] _vars;
-        public RequiredTelemetryVarsAttribute(string[] vars)
+        public RequiredTelemetryVarsAttribute(params string[] vars)
         {
             // Keeps the caller's array itself, not a copy.
             _vars = vars;
