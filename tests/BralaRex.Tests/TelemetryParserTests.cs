@@ -97,12 +97,6 @@ public class TelemetryParserTests : IDisposable
         return path;
     }
 
-    private class Recorder<T> : IProgress<T>
-    {
-        public readonly List<T> Reports = new();
-        public void Report(T value) { lock (Reports) Reports.Add(value); }
-    }
-
     [Fact]
     public async Task ParsesSessionSamplesAndCompletedLaps()
     {
