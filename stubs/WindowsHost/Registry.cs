@@ -11,7 +11,7 @@ namespace Microsoft.Win32
         /// Where the stand-ins keep the user's data: the config folder (XDG_CONFIG_HOME or ~/.config).
         /// </summary>
         internal static string StoreFolder =>
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "WindowsHost");
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "WindowsHost");
 
         public static RegistryKey CurrentUser => new(Path.Combine(StoreFolder, "HKEY_CURRENT_USER"), true);
     }

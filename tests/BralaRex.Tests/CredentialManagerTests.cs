@@ -5,6 +5,7 @@ namespace BralaRex.Tests;
 
 /// <summary>
 /// Points the registry and DPAPI stand-ins' store at a temporary folder, so the user's own is untouched.
+/// The config folder does not exist yet, as on a new machine.
 /// </summary>
 public class CredentialManagerTests : IDisposable
 {
@@ -12,7 +13,7 @@ public class CredentialManagerTests : IDisposable
     private readonly string? _previousConfig = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
     private readonly CredentialManager _credentials = new();
 
-    public CredentialManagerTests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _config);
+    public CredentialManagerTests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_config, "config"));
 
     public void Dispose()
     {
@@ -49,7 +50,7 @@ public class CredentialManagerTests : IDisposable
     public void DamagedPasswordCountsAsSavedButDoesNotLoad()
     {
         _credentials.SaveCredentials("demo", "secret");
-        var file = Path.Combine(_config, "WindowsHost", "HKEY_CURRENT_USER", "Software", "BravofenTelemetry", "values.json");
+        var file = Path.Combine(_config, "config", "WindowsHost", "HKEY_CURRENT_USER", "Software", "BravofenTelemetry", "values.json");
         var values = JsonNode.Parse(File.ReadAllText(file))!;
         var stored = Convert.FromBase64String((string)values["EncryptedPassword"]!);
         stored[^1] ^= 1;
