@@ -199,9 +199,9 @@ public class FastApiUploadService
             NullValueHandling = NullValueHandling.Ignore
         });
 
-        var content = await CreateGzipContent(json);
+        using var content = await CreateGzipContent(json);
 
-        var response = await _httpClient.PostAsync(
+        using var response = await _httpClient.PostAsync(
             $"{_apiBaseUrl}/telemetry/sessions",
             content,
             cancellationToken
@@ -323,10 +323,10 @@ public class FastApiUploadService
         });
 
         // Gzip-Komprimierung
-        var content = await CreateGzipContent(json);
+        using var content = await CreateGzipContent(json);
 
         // Upload
-        var response = await _httpClient.PostAsync(
+        using var response = await _httpClient.PostAsync(
             $"{_apiBaseUrl}/telemetry/sessions/{sessionId}/samples",
             content,
             cancellationToken

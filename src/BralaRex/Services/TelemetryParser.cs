@@ -10,6 +10,9 @@ namespace BralaRex.Services;
 /// </summary>
 public class TelemetryParser
 {
+    // Shared by all parsers: the console provider runs a worker thread that lives as long as its factory.
+    private static readonly ILoggerFactory _loggerFactory =
+        LoggerFactory.Create(builder => builder.SetMinimumLevel(LogLevel.Warning).AddConsole());
     private readonly ILogger _logger;
     /// <summary>
     /// Starts at -1 so the first positive LapLastLapTime always counts as a change.
@@ -18,7 +21,7 @@ public class TelemetryParser
     
     public TelemetryParser()
     {
-        _logger = LoggerFactory.Create(builder => builder.SetMinimumLevel(LogLevel.Warning).AddConsole()).CreateLogger<TelemetryParser>();
+        _logger = _loggerFactory.CreateLogger<TelemetryParser>();
     }
 
     /// <summary>
