@@ -15,7 +15,7 @@ public class TelemetryParserTests : IDisposable
         ("PlayerCarMyIncidentCount", 2), ("Speed", 4), ("FuelLevel", 4), ("TrackWetness", 2)
     };
 
-    internal static string Yaml(int driverCarIdx = 1, string sessionId = "81930707") => $"""
+    internal static string Yaml(int driverCarIdx = 1) => $"""
         ---
         WeekendInfo:
          TrackDisplayName: Spa-Francorchamps
@@ -24,7 +24,7 @@ public class TelemetryParserTests : IDisposable
          TrackLength: 6.93 km
          TrackCountry: Belgium
          TrackWindVel: 5.00 m/s
-         SessionID: {sessionId}
+         SessionID: 81930707
          SubSessionID: 7001
          WeekendOptions:
           Date: 2024-05-12
@@ -74,14 +74,14 @@ public class TelemetryParserTests : IDisposable
     /// Two samples before lap 1, laps 1 and 2 of 10 s (one sample a second), then three samples of
     /// lap 3. Lap 1 is reported as 10.0 s and lap 2 as 9.9 s; two incidents happen on lap 2.
     /// </summary>
-    internal static IEnumerable<object[]> Records(int laps = 2)
+    internal static IEnumerable<object[]> Records()
     {
         double t = 0;
         for (int i = 0; i < 2; i++)
             yield return new object[] { t++, 0, 0.9 + i * 0.05, 0f, 0, 40f, 50f, 1 };
-        for (int lap = 1; lap <= laps + 1; lap++)
+        for (int lap = 1; lap <= 3; lap++)
         {
-            for (int i = 0; i < (lap <= laps ? 10 : 3); i++)
+            for (int i = 0; i < (lap <= 2 ? 10 : 3); i++)
             {
                 float lastLap = lap == 1 ? 0f : lap == 2 ? 10.0f : 9.9f;
                 int incidents = lap > 2 || (lap == 2 && i >= 5) ? 2 : 0;
